@@ -1,0 +1,3 @@
+namespace Metis;
+
+public record SearchHit(string Title, string Extract, string Url);
