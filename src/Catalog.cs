@@ -97,14 +97,14 @@ public static class Store
         if (catalog.Models.Select(m => m.Id).Distinct().Count() != catalog.Models.Length) throw new Exception("Identifiants dupliqués.");
         return catalog;
     }
-    public static async System.Threading.Tasks.Task<bool> Verify(string path, long size, string sha, System.Threading.CancellationToken token)
+    public static async System.Threading.Tasks.Task<bool> Verify(string path, long size, string sha, System.Threading.CancellationToken token = default)
     {
         if (!File.Exists(path) || new FileInfo(path).Length != size) return false;
         await using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream, token);
         return Convert.ToHexStringLower(hash) == sha;
     }
-    public static async System.Threading.Tasks.Task Download(Uri uri, string destination, long size, string sha, IProgress<string>? progress, System.Threading.CancellationToken token)
+    public static async System.Threading.Tasks.Task Download(Uri uri, string destination, long size, string sha, IProgress<string>? progress, System.Threading.CancellationToken token = default)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         var tmp = destination + "." + Guid.NewGuid() + ".part";
