@@ -130,15 +130,16 @@ public sealed partial class Engine : IDisposable
 
     public Task<ChatResult> Chat(IReadOnlyList<Message> messages, int maxTokens, CancellationToken token, Func<string, Task<bool>>? allowSearch = null) => Exclusive(async () =>
     {
-        // Rejects empty conversations, more than 24 messages, any message over 16000 characters,
-        // or an unknown role.
-        if (messages.Count == 0 || messages.Count > 24 || messages.Any(m => m.Content is null || m.Content.Length > 16000 || m.Role is not ("user" or "assistant" or "system"))) throw new Exception("La conversation est vide ou trop longue. Lancez une nouvelle conversation.");
+        // Rejects empty conversations, any message over 16000 characters, or an unknown role.
+        if (messages.Count == 0 || messages.Any(m => m.Content is null || m.Content.Length > 16000 || m.Role is not ("user" or "assistant" or "system"))) throw new Exception("La conversation est vide ou trop longue. Lancez une nouvelle conversation.");
         Log.Info($"Chat start, {messages.Count} messages");
         Model model = settings.Installed[settings.Selected!];
         await Start(model, token);
         string system = string.Join("\n", messages.Where(m => m.Role == "system").Select(m => m.Content.Trim()));
-        string prompt = $"System: {SystemPrompt}\n{system}";
-        var turns = messages.Where(m => m.Role != "system").ToList();
+        // Memoire fits the history to the context, system first, keeping the most informative
+        // statements it evicts; the later Render calls keep the system prompt through turns.
+        var turns = (await Memoire.Build(new("system", $"{SystemPrompt}\n{system}"), messages.Where(m => m.Role != "system").ToList(), "", Tokens, model.ContextLength, maxTokens + 96)).Messages;
+        string prompt = Render(turns, "");
         async Task<int> Tokens(string s)
         {
             using var r = await Post("tokenize", new { content = s, add_special = false, parse_special = false }, token);
@@ -147,7 +148,7 @@ public sealed partial class Engine : IDisposable
 
         // Keeps 96 tokens of margin: with a 4096 context and 512 reply tokens, the rendered
         // history must stay below 3488 tokens.
-        if (await Tokens(Render(turns, "")) + maxTokens >= model.ContextLength - 96)
+        if (await Tokens(prompt) + maxTokens >= model.ContextLength - 96)
             throw new Exception("La conversation approche la limite de mémoire du modèle. Résumez-la ou lancez une nouvelle conversation.");
 
         int generated = 0;
@@ -175,7 +176,7 @@ public sealed partial class Engine : IDisposable
         int searches = 0;
         while (true)
         {
-            var raw = await Generate(prompt + "### Assistant\n", maxTokens, token);
+            var raw = await Generate(prompt, maxTokens, token);
             var query = RequestedSearch.Match(raw);
             if (query.Success)
             {

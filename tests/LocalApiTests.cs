@@ -8,16 +8,17 @@ namespace Metis.Tests;
 
 public class LocalApiTests
 {
-    static async Task<int> Status(string head, byte[]? body = null)
+    static async Task<string> Response(string head, byte[]? body = null)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, 17864);
         var stream = client.GetStream();
         await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
         if (body is not null) await stream.WriteAsync(body);
-        var line = await new StreamReader(stream).ReadLineAsync();
-        return int.Parse(line!.Split(' ')[1]);
+        return await new StreamReader(stream).ReadToEndAsync();
     }
+
+    static async Task<int> Status(string head, byte[]? body = null) => int.Parse((await Response(head, body)).Split(' ')[1]);
 
     [Fact]
     public async Task RefusalsComeBeforeTheEngine()
@@ -38,6 +39,11 @@ public class LocalApiTests
         Assert.Equal(413, await Status(post + host + key + "\r\n"));
         Assert.Equal(413, await Status(post + host + key + "Content-Length: 65537\r\n\r\n"));
         Assert.Equal(400, await Status(post + host + key + "Content-Length: 1\r\nTransfer-Encoding: chunked\r\n\r\n"));
+        foreach (var max in new[] { 0, 513 })
+        {
+            var json = $"{{\"messages\":[{{\"role\":\"user\",\"content\":\"Bonjour\"}}],\"max_tokens\":{max}}}";
+            Assert.Contains("max_tokens doit", await Response(post + host + key + $"Content-Length: {json.Length}\r\n\r\n" + json));
+        }
         // 0x8000 then 0x8001 bytes come to 65537: refused before the second chunk is read.
         var first = Encoding.ASCII.GetBytes("8000\r\n").Concat(new byte[0x8000]).Concat(Encoding.ASCII.GetBytes("\r\n8001\r\n")).ToArray();
         Assert.Equal(413, await Status(post + host + key + "Transfer-Encoding: chunked\r\n\r\n", first));
