@@ -76,7 +76,8 @@ public static class Recherche
 
     public static async Task<List<SearchHit>> Search(string query, string question, int n, CancellationToken token)
     {
-        var url = $"https://{Domain}/w/api.php?action=query&format=json&utf8=1&generator=search&gsrlimit=4&prop=extracts%7Cinfo&exintro=1&explaintext=1&exsentences=3&inprop=url&gsrsearch={Uri.EscapeDataString(query)}";
+        // METIS_WIKIPEDIA_API, when set, points the search at another endpoint (a stand-in on this machine).
+        var url = $"{Environment.GetEnvironmentVariable("METIS_WIKIPEDIA_API") ?? $"https://{Domain}/w/api.php"}?action=query&format=json&utf8=1&generator=search&gsrlimit=4&prop=extracts%7Cinfo&exintro=1&explaintext=1&exsentences=3&inprop=url&gsrsearch={Uri.EscapeDataString(query)}";
         using var response = await Http.GetAsync(url, token);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"Wikipédia a répondu {(int)response.StatusCode}.");
