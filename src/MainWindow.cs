@@ -149,7 +149,7 @@ public sealed class MainWindow:Window{
    }
    // Shown after every check until a model has been chosen, even when the catalog loaded.
    if(settings.Selected is null)Report("Choisissez un modèle puis cliquez sur Télécharger / activer.");
-  }catch(OperationCanceledException){}catch(Exception error){Report("Catalogue indisponible. Les modèles installés restent utilisables. "+error.Message);}
+  }catch(OperationCanceledException)when(lifetime.IsCancellationRequested){}catch(Exception error){Report("Catalogue indisponible. Les modèles installés restent utilisables. "+error.Message);}
   finally{checking=false;}
  }
  void StartApi(){

@@ -64,6 +64,8 @@ public class ChatTests
         Assert.True(result.Tokens > 0);
         Assert.Empty(result.Queries);
         Assert.Empty(result.Sources);
+        // The prompt rebuilt after the refusal still holds the caller's system message.
+        Assert.Equal("Le code du coffre est 2231.", (await engine.Chat(new Message[] { new("system", "Le code du coffre est 2231."), new("user", "Quel est le code du coffre ?") }, 64, CancellationToken.None)).Text);
     }
 
     [Fact]
