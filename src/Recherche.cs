@@ -37,7 +37,7 @@ public static class Recherche
         return builder.ToString();
     }
 
-    private static readonly HashSet<string> Empty = ("a à au aux avec ce ces cet cette comme dans de des du elle en est et être il ils je la le les leur lui ma mais me même mes moi mon ne nos notre nous on ou où par pas pour qu que quel quelle quelles quels qui sa se ses son sont sur ta te tes toi ton tu un une vos votre vous y l d s n c j m t qu est-ce\n" +
+    private static readonly HashSet<string> StopWords = ("a à au aux avec ce ces cet cette comme dans de des du elle en est et être il ils je la le les leur lui ma mais me même mes moi mon ne nos notre nous on ou où par pas pour qu que quel quelle quelles quels qui sa se ses son sont sur ta te tes toi ton tu un une vos votre vous y l d s n c j m t qu est-ce\n" +
         "quoi comment pourquoi combien quand quelle quelles lequel laquelle dont c'est peux peut pouvez dis dites sais savez connais veux voudrais aimerais\n" +
         "fais faites écris écrivez rédige rédigez explique expliquez donne donnez cherche cherchez trouve trouvez montre montrez aide aidez parle parlez\n" +
         "analyse présentation services site page informations information résumé résume question réponse merci bonjour salut svp stp")
@@ -53,7 +53,7 @@ public static class Recherche
         return Regex.Matches(Fold(subject).Replace('’', ' ').Replace('\'', ' '), @"[\w-]+")
             .Select(m => m.Value)
             .Distinct()
-            .Where(m => (m.Length >= 3 && !Empty.Contains(m) && !m.All(char.IsDigit)) || (m.Length == 4 && m.All(char.IsDigit)))
+            .Where(m => (m.Length >= 3 && !StopWords.Contains(m) && !m.All(char.IsDigit)) || (m.Length == 4 && m.All(char.IsDigit)))
             .ToList();
     }
 
@@ -61,7 +61,7 @@ public static class Recherche
     public static List<string> ProperNames(string question) => Regex.Matches((question ?? "").Replace('’', '\''), @"\w[\w-]*")
         .Select(m => m.Value)
         .Skip(1)
-        .Where(m => char.IsUpper(m[0]) && m.Length >= 3 && !Empty.Contains(Fold(m)))
+        .Where(m => char.IsUpper(m[0]) && m.Length >= 3 && !StopWords.Contains(Fold(m)))
         .Distinct()
         .ToList();
 
@@ -96,16 +96,16 @@ public static class Recherche
                 var extract = page.TryGetProperty("extract", out var e) ? Regex.Replace(e.GetString() ?? "", @"\s+", " ").Trim() : "";
                 if (extract.Length == 0)
                     continue;
-                var id = page.TryGetProperty("fullurl", out var f) ? f.GetString() ?? "" : "";
-                if (!id.StartsWith($"https://{Domain}/", StringComparison.Ordinal))
-                    id = "";
+                var fullUrl = page.TryGetProperty("fullurl", out var f) ? f.GetString() ?? "" : "";
+                if (!fullUrl.StartsWith($"https://{Domain}/", StringComparison.Ordinal))
+                    fullUrl = "";
 
                 hits.Add((page.TryGetProperty("index", out var index) ? index.GetInt32() : 99,
-                    new SearchHit(page.GetProperty("title").GetString() ?? "", extract[..Math.Min(400, extract.Length)], id)));
+                    new SearchHit(page.GetProperty("title").GetString() ?? "", extract[..Math.Min(400, extract.Length)], fullUrl)));
             }
         }
 
-        var terms = Anchors((question + " " + query));
+        var terms = Anchors(question + " " + query);
         var required = ProperNames(question ?? "").Select(Fold).ToList();
         return hits.OrderBy(h => h.Index)
             .Select(h => h.Hit)
