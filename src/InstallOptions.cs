@@ -36,11 +36,11 @@ public static class Installer
         catch (ArgumentException) { }
     }
 
-    public static int RunInstall(Application a, string[] args)
+    public static int RunInstall(Application application, string[] args)
     {
         WaitFor(args);
         // An update keeps the user's earlier choices: both options are left unset.
-        var options = args.Contains("--update") ? new InstallOptions(null, null, true) : Ask(a);
+        var options = args.Contains("--update") ? new InstallOptions(null, null, true) : Ask(application);
         if (options is null) return 1;
         Directory.CreateDirectory(Store.Home);
         if (!string.Equals(Path.GetFullPath(Environment.ProcessPath!), Installed, StringComparison.OrdinalIgnoreCase))
@@ -68,7 +68,7 @@ public static class Installer
     /// <summary>
     /// The first install's window; closing it without clicking the button cancels and gives null.
     /// </summary>
-    static InstallOptions? Ask(Application a)
+    static InstallOptions? Ask(Application application)
     {
         var window = new Window { Title = "Installation · Métis " + Store.Version, Width = 460, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterScreen };
         var panel = new StackPanel { Margin = new Thickness(24) };
@@ -80,7 +80,7 @@ public static class Installer
         install.Click += (_, _) => { chosen = new(desktop.IsChecked == true, startup.IsChecked == true, true); window.Close(); };
         panel.Children.Add(desktop); panel.Children.Add(startup); panel.Children.Add(install);
         window.Content = panel;
-        a.Run(window);
+        application.Run(window);
         return chosen;
     }
 
@@ -96,7 +96,7 @@ public static class Installer
         return 0;
     }
 
-    public static int RunUninstall(Application a, string[] args)
+    public static int RunUninstall(Application application, string[] args)
     {
         WaitFor(args);
         if (MessageBox.Show("Désinstaller Métis ? Le programme, le moteur, les modèles et les réglages seront supprimés de cet ordinateur.", "Métis", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return 0;
