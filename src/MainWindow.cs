@@ -54,10 +54,10 @@ public sealed class MainWindow:Window{
  public void RenderPreview(string destination){
   // The content is laid out at 1028×696, the image size minus the 26-pixel margin on each side
   // (1080−52, 748−52).
-  var window=(FrameworkElement)(object)Content;window.Width=1028;window.Height=696;window.Measure(new Size(window.Width,window.Height));window.Arrange(new Rect(0,0,window.Width,window.Height));window.UpdateLayout();
+  var content=(FrameworkElement)Content;content.Width=1028;content.Height=696;content.Measure(new Size(content.Width,content.Height));content.Arrange(new Rect(0,0,content.Width,content.Height));content.UpdateLayout();
   // The window background is painted first, then the content is drawn at the margin offset, so the
   // PNG matches the on-screen frame.
-  var bitmap=new RenderTargetBitmap(1080,748,96,96,PixelFormats.Pbgra32);var visual=new DrawingVisual();using(var context=visual.RenderOpen()){context.DrawRectangle(Background,null,new Rect(0,0,1080,748));context.DrawRectangle(new VisualBrush(window),null,new Rect(26,26,1028,696));}bitmap.Render(visual);
+  var bitmap=new RenderTargetBitmap(1080,748,96,96,PixelFormats.Pbgra32);var visual=new DrawingVisual();using(var context=visual.RenderOpen()){context.DrawRectangle(Background,null,new Rect(0,0,1080,748));context.DrawRectangle(new VisualBrush(content),null,new Rect(26,26,1028,696));}bitmap.Render(visual);
   var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));using var file=File.Create(destination);encoder.Save(file);
  }
  /// <summary>
