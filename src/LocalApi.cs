@@ -9,7 +9,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 namespace Metis;
 
-// ------------------------ API LOCALE COMPATIBLE OPENAI ------------------------
 public sealed class LocalApi : IDisposable
 {
     private readonly Settings settings;
@@ -129,7 +128,7 @@ public sealed class LocalApi : IDisposable
         if (headers.TryGetValue("Transfer-Encoding", out var transfer) &&
             transfer.Equals("chunked", StringComparison.OrdinalIgnoreCase))
         {
-            using var encoded = new MemoryStream();
+            using var decoded = new MemoryStream();
             while (true)
             {
                 var header = await ReadHeaderLine();
@@ -137,15 +136,15 @@ public sealed class LocalApi : IDisposable
                 // never exceeds 64 KiB; for example, sizes 0x8000 and 0x8001 together come to
                 // 65537 bytes and are refused.
                 if (!int.TryParse(header, System.Globalization.NumberStyles.HexNumber, null, out int length) ||
-                    length < 0 || encoded.Length + length > 64 * 1024)
+                    length < 0 || decoded.Length + length > 64 * 1024)
                 { await Reply(stream, 413, new { error = "Bloc invalide ou trop grand" }, token); return; }
                 // The zero-size chunk must be followed directly by the empty line; trailer headers
                 // are not accepted.
                 if (length == 0) { if (await ReadHeaderLine() != "") throw new IOException("Trailers non pris en charge."); break; }
-                var chunk = new byte[length]; await stream.ReadExactlyAsync(chunk, token); encoded.Write(chunk);
+                var chunk = new byte[length]; await stream.ReadExactlyAsync(chunk, token); decoded.Write(chunk);
                 if (await ReadHeaderLine() != "") throw new IOException("Fin de bloc invalide.");
             }
-            raw = encoded.ToArray();
+            raw = decoded.ToArray();
         }
         else
         {
